@@ -46,11 +46,7 @@ internal sealed class DetachedBrowserWindow : Window
 
         await _browser.EnsureCoreWebView2Async(_environment);
         var core = _browser.CoreWebView2!;
-        core.Settings.IsWebMessageEnabled = true;
-        core.Settings.AreDevToolsEnabled = _config.EnableDevTools;
-        core.Settings.AreDefaultContextMenusEnabled = true;
-        core.Settings.IsStatusBarEnabled = false;
-        core.Settings.UserAgent = $"{core.Settings.UserAgent} WelvaTia-Tecnico/{CurrentVersion}";
+        ApplyBrowserSettings(core, _config);
         await core.AddScriptToExecuteOnDocumentCreatedAsync("""
             (() => {
               if (window.__acsRemoteShortcutBridgeInstalled) return;
@@ -123,6 +119,15 @@ internal sealed class DetachedBrowserWindow : Window
         });
 
         _initialized = true;
+    }
+
+    internal static void ApplyBrowserSettings(CoreWebView2 core, AppConfig config)
+    {
+        core.Settings.IsWebMessageEnabled = true;
+        core.Settings.AreDevToolsEnabled = config.EnableDevTools;
+        core.Settings.AreDefaultContextMenusEnabled = true;
+        core.Settings.IsStatusBarEnabled = false;
+        core.Settings.UserAgent = $"{core.Settings.UserAgent} WelvaTia-Tecnico/{CurrentVersion}";
     }
 
     private string BuildWindowTitle(string baseTitle)
@@ -247,12 +252,17 @@ internal sealed class DetachedBrowserWindow : Window
 
     private bool IsConsoleOrigin(Uri target)
     {
-        return string.Equals(target.Scheme, _consoleUri.Scheme, StringComparison.OrdinalIgnoreCase) &&
-               string.Equals(target.Host, _consoleUri.Host, StringComparison.OrdinalIgnoreCase) &&
-               target.Port == _consoleUri.Port;
+        return IsSameOrigin(target, _consoleUri);
     }
 
-    private static void OpenExternal(Uri target)
+    internal static bool IsSameOrigin(Uri target, Uri consoleUri)
+    {
+        return string.Equals(target.Scheme, consoleUri.Scheme, StringComparison.OrdinalIgnoreCase) &&
+               string.Equals(target.Host, consoleUri.Host, StringComparison.OrdinalIgnoreCase) &&
+               target.Port == consoleUri.Port;
+    }
+
+    internal static void OpenExternal(Uri target)
     {
         if (target.Scheme != Uri.UriSchemeHttps && target.Scheme != Uri.UriSchemeHttp)
         {
