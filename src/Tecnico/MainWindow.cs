@@ -16,7 +16,6 @@ internal sealed class MainWindow : Window
     private readonly TextBlock _updateStatus = new() { VerticalAlignment = VerticalAlignment.Center };
     private readonly UpdateService _updates;
     private CoreWebView2Environment? _environment;
-    private NativeBridge? _nativeBridge;
 
     public MainWindow(AppConfig config, Uri consoleUri)
     {
@@ -67,8 +66,8 @@ internal sealed class MainWindow : Window
 
         var core = _browser.CoreWebView2;
         DetachedBrowserWindow.ApplyBrowserSettings(core, _config);
-        _nativeBridge = new NativeBridge(new NativeFileService(), _consoleUri, new NativeRecordingService(), SetUpdateToolbarVisible, StartUpdateCheck);
-        core.WebMessageReceived += async (_, args) => await _nativeBridge.HandleAsync(core, args);
+        var nativeBridge = new NativeBridge(new NativeFileService(), _consoleUri, new NativeRecordingService(), SetUpdateToolbarVisible, StartUpdateCheck);
+        core.WebMessageReceived += async (_, args) => await nativeBridge.HandleAsync(core, args);
         core.NavigationStarting += Core_NavigationStarting;
         core.NewWindowRequested += Core_NewWindowRequested;
         core.DOMContentLoaded += Core_DOMContentLoaded;
