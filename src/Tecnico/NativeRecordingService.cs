@@ -48,10 +48,10 @@ public sealed class NativeRecordingService
                 return new { sessionId, recording = true, path = existing.Path };
             if (!_enabled) return new { sessionId, recording = false };
 
-            var started = ParseTime(startedAt) ?? DateTimeOffset.Now;
+            var started = (ParseTime(startedAt) ?? DateTimeOffset.Now).ToLocalTime();
             var name = string.Join("_", new[]
             {
-                started.ToLocalTime().ToString("yyyy-MM-dd_HH-mm-ss", CultureInfo.InvariantCulture),
+                started.ToString("yyyy-MM-dd_HH-mm-ss", CultureInfo.InvariantCulture),
                 SafeFileNamePart(customerName),
                 SafeFileNamePart(sessionId)
             }.Where(part => part.Length > 0));
@@ -60,7 +60,7 @@ public sealed class NativeRecordingService
                 ("ITCH", technicianName),
                 ("ISBJ", customerName),
                 ("ICMS", company),
-                ("ICRD", started.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss zzz", CultureInfo.InvariantCulture)),
+                ("ICRD", started.ToString("yyyy-MM-dd HH:mm:ss zzz", CultureInfo.InvariantCulture)),
                 ("ISFT", "WelvaTia Técnico"));
             _sessions.Add(sessionId, new RecordingSession(path, info));
             _activeSessionId = sessionId;
