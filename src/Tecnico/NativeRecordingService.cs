@@ -149,16 +149,14 @@ public sealed class NativeRecordingService
 
     private static byte[] InfoList(params (string Id, string? Value)[] items)
     {
-        using var body = new MemoryStream();
-        body.Write("INFO"u8);
-        foreach (var (id, value) in items.Where(item => !string.IsNullOrWhiteSpace(item.Value)))
+        return Chunk("LIST", w =>
         {
-            WriteChunk(body, id, Encoding.UTF8.GetBytes(value!.Trim() + "\0"));
-        }
-
-        using var list = new MemoryStream();
-        WriteChunk(list, "LIST", body.ToArray());
-        return list.ToArray();
+            w.Write("INFO"u8);
+            foreach (var (id, value) in items.Where(item => !string.IsNullOrWhiteSpace(item.Value)))
+            {
+                WriteChunk(w.BaseStream, id, Encoding.UTF8.GetBytes(value!.Trim() + "\0"));
+            }
+        });
     }
 
     private static void WriteChunk(Stream output, string id, ReadOnlySpan<byte> data)
