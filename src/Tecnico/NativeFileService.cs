@@ -280,7 +280,9 @@ public sealed class NativeFileService
         if (parent is null) throw new IOException("Não foi possível identificar a pasta pai.");
         var destination = ResolveAllowedPath(Path.Combine(parent, leaf), allowMissingLeaf: true);
 
-        if (File.Exists(destination) || Directory.Exists(destination))
+        var caseOnlyChange = !string.Equals(source, destination, StringComparison.Ordinal) &&
+                             string.Equals(source, destination, StringComparison.OrdinalIgnoreCase);
+        if (!caseOnlyChange && (File.Exists(destination) || Directory.Exists(destination)))
             throw new IOException("Já existe um item com esse nome.");
 
         if (Directory.Exists(source))
