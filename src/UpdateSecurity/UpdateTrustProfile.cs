@@ -1,6 +1,3 @@
-using System.Collections.Frozen;
-using System.Security.Cryptography;
-
 namespace WelvaTia.UpdateSecurity
 {
     public enum UpdateTrustProfile
