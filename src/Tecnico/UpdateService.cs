@@ -61,23 +61,22 @@ namespace WelvaTia.Tecnico
                     _status("Verificando atualizações...");
                     using var response = await _http.GetAsync(_manifestUri, HttpCompletionOption.ResponseHeadersRead);
                     response.EnsureSuccessStatusCode();
-                    var verified = UpdateSecurity.UpdateManifestSecurity.VerifyAndRead(await ReadLimitedTextAsync(response, MaxManifestBytes));
-                    var manifest = verified;
+                    var manifest = UpdateSecurity.UpdateManifestSecurity.VerifyAndRead(await ReadLimitedTextAsync(response, MaxManifestBytes));
                     if (!Version.TryParse(manifest.Version, out var latest)) throw new InvalidDataException("Manifesto de atualização inválido.");
                     var current = System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(1, 0, 0);
                     var currentSequence = UpdateSecurity.UpdateManifestSecurity.ComputeReleaseSequence(current.ToString());
                     var trustStatePath = GetTrustStatePath();
                     var keyEpochStatePath = GetKeyEpochStatePath();
                     var binaryMinimumKeyEpoch = GetBinaryMinimumKeyEpoch(current);
-                    UpdateSecurity.UpdateKeyEpochProtection.EnsureAllowed(verified, keyEpochStatePath, binaryMinimumKeyEpoch);
-                    UpdateSecurity.UpdateRollbackProtection.EnsureAllowed(verified, current, trustStatePath);
+                    UpdateSecurity.UpdateKeyEpochProtection.EnsureAllowed(manifest, keyEpochStatePath, binaryMinimumKeyEpoch);
+                    UpdateSecurity.UpdateRollbackProtection.EnsureAllowed(manifest, current, trustStatePath);
                     // A verificação da versão igual ou anterior continua sendo a decisão final
                     // do checador. Registra o manifesto como aceito antes de ela encerrar o
                     // fluxo: assim uma assinatura durável nunca fica sem rastro persistente.
-                    if (verified.ReleaseSequence == currentSequence)
+                    if (manifest.ReleaseSequence == currentSequence)
                     {
-                        UpdateSecurity.UpdateKeyEpochProtection.CommitAccepted(verified, keyEpochStatePath);
-                        UpdateSecurity.UpdateRollbackProtection.CommitAccepted(verified, trustStatePath);
+                        UpdateSecurity.UpdateKeyEpochProtection.CommitAccepted(manifest, keyEpochStatePath);
+                        UpdateSecurity.UpdateRollbackProtection.CommitAccepted(manifest, trustStatePath);
                     }
 
                     if (latest <= current)
@@ -114,7 +113,7 @@ namespace WelvaTia.Tecnico
                         return;
                     }
 
-                    await DownloadAndLaunchAsync(downloadUri!, expectedSha256, latest, verified, trustStatePath, keyEpochStatePath);
+                    await DownloadAndLaunchAsync(downloadUri, expectedSha256, latest, manifest, trustStatePath, keyEpochStatePath);
                 }
                 catch (Exception ex)
                 {
@@ -151,7 +150,7 @@ namespace WelvaTia.Tecnico
                 _status("Validando integridade da atualização...");
                 await using (var verified = new FileStream(temporary, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
-                    var actual = Convert.FromHexString(Convert.ToHexString(await SHA256.HashDataAsync(verified)).ToLowerInvariant());
+                    var actual = await SHA256.HashDataAsync(verified);
                     var expected = Convert.FromHexString(expectedSha256);
                     if (!CryptographicOperations.FixedTimeEquals(actual, expected)) throw new InvalidDataException("O SHA-256 do instalador não confere.");
                 }
@@ -221,7 +220,7 @@ namespace WelvaTia.Tecnico
                 throw new InvalidDataException("O instalador deve ser publicado no mesmo host HTTPS do manifesto.");
             if (!downloadUri.AbsolutePath.StartsWith("/downloads/", StringComparison.Ordinal))
                 throw new InvalidDataException("O instalador deve ser publicado na área oficial /downloads/ do RALNONO.");
-            var fileName = System.IO.Path.GetFileName(Uri.UnescapeDataString(downloadUri.AbsolutePath));
+            var fileName = Path.GetFileName(Uri.UnescapeDataString(downloadUri.AbsolutePath));
             if ((!fileName.StartsWith("WelvaTia-Tecnico-", StringComparison.Ordinal) && !fileName.StartsWith("RALNONO-Remote-Support-Technician-", StringComparison.Ordinal)) || !fileName.EndsWith("-Setup.exe", StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("O manifesto do Technician aponta para um pacote de outro produto.");
         }
