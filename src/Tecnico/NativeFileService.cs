@@ -344,11 +344,11 @@ public sealed class NativeFileService
         return resolved;
     }
 
-    private static bool IsAllowedDrive(System.IO.DriveInfo drive)
+    private static bool IsAllowedDrive(DriveInfo drive)
     {
         try
         {
-            return drive.IsReady && drive.DriveType is System.IO.DriveType.Fixed or System.IO.DriveType.Removable;
+            return drive.IsReady && drive.DriveType is DriveType.Fixed or DriveType.Removable;
         }
         catch
         {
